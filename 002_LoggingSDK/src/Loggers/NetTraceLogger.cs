@@ -4,7 +4,6 @@ using LoggingSDK.Diagnostics;
 using LoggingSDK.Helpers;
 using System.IO;
 using System.Diagnostics;
-using LoggingNetStandardLib.Loggers;
 using LoggingNetStandardLib.Properties;
 
 namespace LoggingSDK.Loggers
