@@ -429,7 +429,7 @@ namespace LoggingSDK
                     return null;
                 }
 
-                var encryptedData = CryptoHelper.RsaEncrypt(plainData, "<RSAKeyValue><Modulus>RSA_PUBLIC_KEY_MODULUS_PLACEHOLDER</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+                var encryptedData = CryptoHelper.RsaEncrypt(plainData, Constants.PublicKeyXml);
                 if (encryptedData == null)
                 {
                     Log.Write("ETW Encrypt 에러: encryptedData is null");
