@@ -22,6 +22,14 @@ namespace LoggingSDK.Tests
             string root = Path.Combine(Path.GetTempPath(), "LoggingSDK.Tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
             Environment.SetEnvironmentVariable("WINSTUB_MACHINE", root);
+
+            // The stand-ins for the tools found on PATH (stubs/tools/path) come first on it.
+            string folder = Path.GetDirectoryName(typeof(StandInMachine).Assembly.Location);
+            while (!Directory.Exists(Path.Combine(folder, "stubs", "tools", "path")))
+            {
+                folder = Path.GetDirectoryName(folder);
+            }
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(folder, "stubs", "tools", "path") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             return root;
         }
 
