@@ -1,0 +1,46 @@
+using LoggingSDK.Helpers;
+using System;
+using System.Security.Cryptography;
+using System.Text;
+using Xunit;
+
+namespace LoggingSDK.Tests
+{
+    public class HelperRuleTests
+    {
+        [Fact]
+        public void QuoteArgumentStripsQuotesAndWrapsNullAsEmpty()
+        {
+            Assert.Equal("\"ab\"", CmdHelper.QuoteArgument("a\"b"));
+            Assert.Equal("\"\"", CmdHelper.QuoteArgument(null));
+        }
+
+        [Fact]
+        public void ExecuteReportsWhetherTheProcessRanAndReturnsItsOutput()
+        {
+            Assert.False(CmdHelper.Execute("/no/such/program", ""));
+            Assert.Equal("one two", CmdHelper.ExecuteAndGetOutput("/bin/echo", "one two"));
+        }
+
+        [Fact]
+        public void RsaEncryptLayoutIsWhatRsaDecryptReadsWithA1024BitKey()
+        {
+            using (var rsa = new RSACryptoServiceProvider(1024))
+            {
+                byte[] plain = Encoding.UTF8.GetBytes("ETW trace " + new string('x', 100));
+                byte[] encrypted = CryptoHelper.RsaEncrypt(plain, rsa.ToXmlString(false));
+
+                Assert.Equal(112 + 256, encrypted.Length);
+                Assert.Equal(plain, CryptoHelper.RsaDecrypt(encrypted, rsa.ToXmlString(true)));
+            }
+        }
+
+        [Fact]
+        public void GetSpecialFolderMatchesTheExactNameAndFallsBackToDesktop()
+        {
+            Assert.Equal(Environment.SpecialFolder.CommonApplicationData, LoggerPath.GetSpecialFolder("CommonApplicationData"));
+            Assert.Equal(Environment.SpecialFolder.Desktop, LoggerPath.GetSpecialFolder("commonapplicationdata"));
+            Assert.Equal(Environment.SpecialFolder.Desktop, LoggerPath.GetSpecialFolder(null));
+        }
+    }
+}
