@@ -162,21 +162,28 @@ static int find_session(uint64_t handle, const uint16_t *wname, char *path, size
     return found;
 }
 
+/* The log file name that the properties hold at LogFileNameOffset, or "" when they name none. */
+static void log_file_name(const EVENT_TRACE_PROPERTIES *properties, char *out, size_t size)
+{
+    *out = 0;
+    if (properties->LogFileNameOffset)
+        to_utf8((const uint16_t *)((const char *)properties + properties->LogFileNameOffset), out, size);
+}
+
 uint32_t StartTraceW(uint64_t *handle, const uint16_t *wname, EVENT_TRACE_PROPERTIES *properties)
 {
-    char name[1024], path[4096], logFile[1024] = "";
+    char name[1024], path[4096], folder[4096], logFile[1024];
     *handle = 0;
     to_utf8(wname, name, sizeof name);
     session_path(name, path, sizeof path);
     if (access(path, F_OK) == 0)
         return fail(ERROR_ALREADY_EXISTS);
-    if (properties->LogFileNameOffset)
-        to_utf8((const uint16_t *)((char *)properties + properties->LogFileNameOffset), logFile, sizeof logFile);
+    log_file_name(properties, logFile, sizeof logFile);
     if (!(properties->LogFileMode & (EVENT_TRACE_REAL_TIME_MODE | EVENT_TRACE_BUFFERING_MODE)) && !*logFile)
         return fail(ERROR_BAD_PATHNAME);
 
-    make_folders(path);
-    rmdir(path);
+    machine_path(folder, sizeof folder, "etw");
+    make_folders(folder);
     FILE *f = fopen(path, "w");
     if (!f)
         return fail(ERROR_FILE_NOT_FOUND);
@@ -209,7 +216,7 @@ uint32_t EnableTrace(uint32_t enable, uint32_t flags, uint32_t level, const GUID
 
 uint32_t ControlTraceW(uint64_t handle, const uint16_t *wname, EVENT_TRACE_PROPERTIES *properties, uint32_t code)
 {
-    char path[4096], logFile[1024] = "";
+    char path[4096], logFile[1024];
     if (!find_session(handle, wname, path, sizeof path))
         return fail(ERROR_WMI_INSTANCE_NOT_FOUND);
     switch (code) {

@@ -157,11 +157,7 @@ namespace LoggingSDK.Helpers
         {
             try
             {
-                Directory.CreateDirectory(destinationFolder);
-                foreach (string filePath in Directory.GetFiles(sourceFolder))
-                {
-                    File.Copy(filePath, Path.Combine(destinationFolder, Path.GetFileName(filePath)), true);
-                }
+                CopyTopFiles(sourceFolder, destinationFolder);
                 foreach (string folderPath in Directory.GetDirectories(sourceFolder))
                 {
                     CopyFolder(folderPath, Path.Combine(destinationFolder, Path.GetFileName(folderPath)));
@@ -180,15 +176,20 @@ namespace LoggingSDK.Helpers
         {
             try
             {
-                Directory.CreateDirectory(destinationFolder);
-                foreach (string filePath in Directory.GetFiles(sourceFolder))
-                {
-                    File.Copy(filePath, Path.Combine(destinationFolder, Path.GetFileName(filePath)), true);
-                }
+                CopyTopFiles(sourceFolder, destinationFolder);
             }
             catch (Exception e)
             {
                 Log.Write("파일 복사 오류(" + Log.MaskUserNameFromPath(sourceFolder) + ") : " + e.Message);
+            }
+        }
+
+        private static void CopyTopFiles(string sourceFolder, string destinationFolder)
+        {
+            Directory.CreateDirectory(destinationFolder);
+            foreach (string filePath in Directory.GetFiles(sourceFolder))
+            {
+                File.Copy(filePath, Path.Combine(destinationFolder, Path.GetFileName(filePath)), true);
             }
         }
 
