@@ -2,6 +2,7 @@ using LoggingSDK.Helpers;
 using System;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace LoggingSDK.Tests
@@ -20,6 +21,12 @@ namespace LoggingSDK.Tests
         {
             Assert.False(CmdHelper.Execute("/no/such/program", ""));
             Assert.Equal("one two", CmdHelper.ExecuteAndGetOutput("/bin/echo", "one two"));
+            Assert.Equal("one" + Environment.NewLine + "two", CmdHelper.ExecuteAndGetOutput("/bin/sh", "-c \"echo one; echo two\"", true));
+
+            // More on stderr than its pipe holds, before stdout ends.
+            var noisy = Task.Run(() => CmdHelper.ExecuteAndGetOutput("/bin/sh", "-c \"head -c 100000 /dev/zero | tr '\\0' x >&2; echo done\""));
+            Assert.True(noisy.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal("done", noisy.Result);
         }
 
         [Fact]

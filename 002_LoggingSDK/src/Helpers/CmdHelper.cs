@@ -107,15 +107,21 @@ namespace LoggingSDK.Helpers
                     if (startInfo.UseShellExecute == false)
                     {
                         // These handlers only fire once BeginOutputReadLine and BeginErrorReadLine
-                        // are called, which happens only in async mode, where each line overwrites
-                        // Output with the last one received.
-                        process.OutputDataReceived += (sender, args) => result.Output = OnOutputDataReceived(cmdName, args, writeOutputDataLog);
+                        // are called, which happens only in async mode, where each line is added to
+                        // Output; the end of the stream (null data) adds nothing.
+                        process.OutputDataReceived += (sender, args) =>
+                        {
+                            if (args.Data != null)
+                            {
+                                result.Output = (result.Output + Environment.NewLine + OnOutputDataReceived(cmdName, args, writeOutputDataLog)).Trim();
+                            }
+                        };
                         process.ErrorDataReceived += (sender, args) => OnErrorDataReceived(cmdName, args);
 
                         if (outputAsync == false)
                         {
-                            // Synchronous mode reads all of stdout before stderr; a process that
-                            // fills the stderr pipe first can stall this read.
+                            // Synchronous mode reads stderr in the background while it reads
+                            // stdout, so a process that fills the stderr pipe first does not stall.
                             result.Output = LogStandardOutputAndError(process, cmdName, arguments);
                         }
                         else
@@ -197,13 +203,14 @@ namespace LoggingSDK.Helpers
 
         private static string LogStandardOutputAndError(Process process, string cmdName, string arguments)
         {
+            var errorTask = process.StandardError.ReadToEndAsync();
             var output = process.StandardOutput.ReadToEnd().Trim();
 
             Log.Write(cmdName + " 명령 : " + arguments);
             Log.Write("===========================================================================");
             Log.Write(string.IsNullOrEmpty(output) ? "없음" : output);
             Log.Write("===========================================================================");
-            var errorOutput = process.StandardError.ReadToEnd().Trim();
+            var errorOutput = errorTask.Result.Trim();
             Log.Write($"{cmdName} 오류 출력 : {(string.IsNullOrEmpty(errorOutput) ? "없음" : errorOutput)}");
             return output;
         }
