@@ -23,6 +23,7 @@
 
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_INVALID_HANDLE 6
+#define ERROR_BAD_LENGTH 24
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_BAD_PATHNAME 161
 #define ERROR_ALREADY_EXISTS 183
@@ -175,6 +176,11 @@ uint32_t StartTraceW(uint64_t *handle, const uint16_t *wname, EVENT_TRACE_PROPER
     char name[1024], path[4096], folder[4096], logFile[1024];
     *handle = 0;
     to_utf8(wname, name, sizeof name);
+    /* The name is copied to LoggerNameOffset, which must lie past the struct, inside BufferSize. */
+    size_t nameBytes = 2;
+    for (const uint16_t *p = wname; *p; p++) nameBytes += 2;
+    if (properties->LoggerNameOffset < sizeof *properties || properties->LoggerNameOffset + nameBytes > properties->Wnode.BufferSize)
+        return fail(ERROR_BAD_LENGTH);
     session_path(name, path, sizeof path);
     if (access(path, F_OK) == 0)
         return fail(ERROR_ALREADY_EXISTS);
@@ -191,11 +197,7 @@ uint32_t StartTraceW(uint64_t *handle, const uint16_t *wname, EVENT_TRACE_PROPER
     fprintf(f, "session %s\nhandle %llu\nbuffersize %u\nlogfilemode %u\nmaximumfilesize %u\n", name,
             (unsigned long long)*handle, properties->BufferSize, properties->LogFileMode, properties->MaximumFileSize);
     fclose(f);
-    if (properties->LoggerNameOffset) {
-        uint16_t *copy = to_utf16(name);
-        memcpy((char *)properties + properties->LoggerNameOffset, copy, (strlen(name) + 1) * 2);
-        free(copy);
-    }
+    memcpy((char *)properties + properties->LoggerNameOffset, wname, nameBytes);
     return 0;
 }
 

@@ -63,9 +63,6 @@ namespace LoggingSDK.Helpers
         [DllImport("advapi32.dll", EntryPoint = "StartTraceW", CharSet = CharSet.Unicode)]
         internal static extern int StartTrace(out ulong sessionHandle, string sessionName, IntPtr properties);
 
-        [DllImport("advapi32.dll", EntryPoint = "StartTraceW", CharSet = CharSet.Unicode)]
-        internal static extern uint StartTrace(out ulong sessionHandle, string sessionName, ref EVENT_TRACE_PROPERTIES properties);
-
         [DllImport("advapi32.dll", EntryPoint = "ControlTraceW", CharSet = CharSet.Unicode)]
         internal static extern int ControlTrace(ulong sessionHandle, string sessionName, IntPtr properties, uint controlCode);
 

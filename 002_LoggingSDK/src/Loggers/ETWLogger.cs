@@ -103,6 +103,7 @@ namespace LoggingSDK.Loggers
         private bool CreateLogFile(string sessionName, string filePath)
         {
             bool flag = false;
+            var pProperties = IntPtr.Zero;
 
             try
             {
@@ -123,7 +124,7 @@ namespace LoggingSDK.Loggers
                 // offsets must match the sizes used in sz.
                 properties.LogFileNameOffset = (uint)(structSize + strSize);
 
-                var pProperties = AllocHGlobal((int)sz);
+                pProperties = AllocHGlobal((int)sz);
                 StructureToPtr(properties, pProperties, true);
                 
                 // Paths longer than MAX_PATH throw here and are caught below; a shorter path
@@ -141,17 +142,19 @@ namespace LoggingSDK.Loggers
                 {
                     flag = true;
                 }
-
-                if (pProperties != IntPtr.Zero)
-                {
-                    // Skipped when an exception is thrown after allocation.
-                    FreeHGlobal(pProperties);
-                }
             }
             catch (Exception e)
             {
                 Log.Write(e.Message);
                 Log.Write(e.StackTrace);
+            }
+            finally
+            {
+                if (pProperties != IntPtr.Zero)
+                {
+                    // Also freed when an exception is thrown after allocation.
+                    FreeHGlobal(pProperties);
+                }
             }
 
             return flag;
@@ -194,8 +197,14 @@ namespace LoggingSDK.Loggers
             properties.LogFileMode = EVENT_TRACE_BUFFERING_MODE;
             properties.FlushTimer = DEFAULT_FLUSH_TIMER;
             properties.EnableFlags = 0;
+            // StartTrace copies the session name right after the struct, into the buffer of sz
+            // bytes that BufferSize claims.
+            properties.LoggerNameOffset = (uint)structSize;
             this.channels = channels;
-            uint result = StartTrace(out var sessionHandle, sessionName, ref properties);
+            IntPtr pProperties = AllocHGlobal(sz);
+            StructureToPtr(properties, pProperties, false);
+            uint result = (uint)StartTrace(out var sessionHandle, sessionName, pProperties);
+            FreeHGlobal(pProperties);
 
             LogTraceResult(result);
             if (result != 0) // SUCCESS
