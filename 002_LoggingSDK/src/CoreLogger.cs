@@ -387,15 +387,21 @@ namespace LoggingSDK
 
                 // File-system redirection is turned off while the archive is written. A 32-bit
                 // process then sees the real system folders when it reads the collection folder.
-                // The old value must be restored afterwards.
+                // The old value is restored afterwards, even when the archive fails.
                 IntPtr xOldValue = IntPtr.Zero;
                 InteropService.Wow64DisableWow64FsRedirection(ref xOldValue);
 
-                // The archive is written to the collection root, one level above the folder being
-                // zipped. CreateFromDirectory throws if a file already exists at that path.
-                System.IO.Compression.ZipFile.CreateFromDirectory(logCollectionFolderPath, zipFilePath);
-
-                InteropService.Wow64RevertWow64FsRedirection(xOldValue);
+                try
+                {
+                    // The archive is written to the collection root, one level above the folder
+                    // being zipped. CreateFromDirectory throws if a file already exists at that
+                    // path.
+                    System.IO.Compression.ZipFile.CreateFromDirectory(logCollectionFolderPath, zipFilePath);
+                }
+                finally
+                {
+                    InteropService.Wow64RevertWow64FsRedirection(xOldValue);
+                }
             }
             catch (Exception ex)
             {
@@ -518,10 +524,16 @@ namespace LoggingSDK
                 collectOptions = LoggerCollectOptions.GetDefault();
             }
 
-            // If the state is not ready (Collecting or Stopping), this falls back to a direct
-            // ETW-only collect from the existing session. It returns null if no session exists.
+            // If the state is not ready, a collect already running refuses a second one, and while
+            // Stopping this falls back to a direct ETW-only collect from the existing session. It
+            // returns null if no session exists.
             if ((await IsReadyForCollecting(startOptions)) == false)
             {
+                if (logState == LogState.LogCollectingState)
+                {
+                    return null;
+                }
+
                 Task<string> collectTask = CollectETWLoggingAsync(collectOptions);
                 if (collectTask == null)
                 {
@@ -1009,6 +1021,7 @@ namespace LoggingSDK
                     catch (Exception ex) 
                     {
                         Log.Write("CollectAndroidLog 오류: " + ex.Message);
+                        Logger_LogCollected(this, androidLogger.isFinishedName);
                     }
                 })
             );
@@ -1311,13 +1324,14 @@ namespace LoggingSDK
 
         private bool IsReadyForLogging(EventHandler<LogState> callback)
         {
-            // Log_ETW is masked out before the check. A running ETW-only setup therefore never
-            // blocks a new start, while any extra source (network, BT, Android and so on) requires
-            // the idle state. For example, Log_ETW alone in the Logging state is allowed to
-            // restart, but Log_ETW|Log_Network is refused.
+            // Log_ETW is masked out before the check. A running ETW-only setup in the Logging
+            // state therefore does not block a new start, while any extra source (network, BT,
+            // Android and so on) requires the idle state. For example, Log_ETW alone in the
+            // Logging state is allowed to restart, but Log_ETW|Log_Network is refused, and so is
+            // any start while preparing, collecting or stopping.
             LoggingSetting tempLoggingSetting = loggingSetting & (~LoggingSetting.Log_ETW);
 
-            if (logState != LogState.LogIdleState && (int)tempLoggingSetting != 0)
+            if (logState != LogState.LogIdleState && ((int)tempLoggingSetting != 0 || logState != LogState.LogLoggingState))
             {
                 Log.Write(GetLogStartStateTraceMessage());
                 return false;

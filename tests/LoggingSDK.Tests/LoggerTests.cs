@@ -71,6 +71,35 @@ namespace LoggingSDK.Tests
         }
 
         [Fact]
+        public async Task WhileCollectingASecondCollectAndAStartAreRefused()
+        {
+            string secondFolder = NewFolder();
+            string secondArchive = "not called";
+            bool? restarted = null;
+            await Logger.StartAsync(new LoggerStartOptions
+            {
+                Callback = (sender, state) =>
+                {
+                    if (state == LogState.LogCollectingState)
+                    {
+                        secondArchive = Logger.CollectAsync(new LoggerCollectOptions(null, false, true, secondFolder, false, false)).Result;
+                        restarted = Logger.StartAsync().Result;
+                    }
+                }
+            });
+
+            string folder = NewFolder();
+            string callbackPath = null;
+            string archive = await Logger.CollectAsync(new LoggerCollectOptions((sender, path) => callbackPath = path, null, false, true, folder, false, false));
+
+            Assert.Null(secondArchive);
+            Assert.False(restarted);
+            Assert.Equal(folder, Path.GetDirectoryName(archive));
+            Assert.Equal(archive, callbackPath);
+            Assert.Empty(Directory.GetFiles(secondFolder));
+        }
+
+        [Fact]
         public async Task IsEncryptEnabledPutsAnEncryptedSfelInPlaceOfTheEtl()
         {
             await Logger.StartAsync();
