@@ -70,7 +70,7 @@ namespace LoggingSDK
         {
             // Built from the user signed in at the console, not from the account running this
             // process. A process running under another account still targets the console user's
-            // folders.
+            // folders, and its own when no one is signed in at the console.
             LocalApplicationDataPath = Path.Combine(GetUserProfilePath(), Constants.AppData, Constants.Local);
             LocalDocumentDataPath = Path.Combine(GetUserProfilePath(), Constants.Documents);
             // Joined by concatenation. For example, MultiControl.exe gives
@@ -158,11 +158,12 @@ namespace LoggingSDK
             Marshal.FreeCoTaskMem(pathPtr);
 
             // The profile folder is taken to be named after the user, e.g. C:\Users plus name
-            // gives C:\Users\name.
+            // gives C:\Users\name. With no user signed in at the console (a service at boot, or
+            // only remote sessions), the running account's profile is used instead.
             string loggedOnUserName = GetLoggedOnUserName();
             if (string.IsNullOrEmpty(loggedOnUserName))
             {
-                return null;
+                return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             }
             return Path.Combine(basePath, loggedOnUserName);
         }
@@ -177,10 +178,10 @@ namespace LoggingSDK
             // this process runs in.
             uint sessionId = WTSGetActiveConsoleSessionId();
             // bytesReturned > 1 rules out an empty name that would consist only of the terminator.
-            // The buffer is read as ANSI text and freed after copying.
-            if (WTSQuerySessionInformation(IntPtr.Zero, sessionId, WTS_INFO_CLASS.WTSUserName, out IntPtr buffer, out uint bytesReturned) && bytesReturned > 1)
+            // The buffer is read as ANSI text and freed after copying, or freed unread.
+            if (WTSQuerySessionInformation(IntPtr.Zero, sessionId, WTS_INFO_CLASS.WTSUserName, out IntPtr buffer, out uint bytesReturned))
             {
-                string userName = Marshal.PtrToStringAnsi(buffer);
+                string userName = bytesReturned > 1 ? Marshal.PtrToStringAnsi(buffer) : null;
                 WTSFreeMemory(buffer);
                 return userName;
             }

@@ -10,6 +10,7 @@
  *   Users/<login>/Documents, AppData/Local   the console user's profile
  *   Windows/System32/winevt/Logs/<channel>.evtx  each channel's event log, named as Windows names it
  *   explorer.log                        the folders that were opened and the items selected
+ *   console-signed-out                  present while no user is signed in at the console
  */
 #include <dirent.h>
 #include <errno.h>
@@ -273,7 +274,9 @@ int WTSQuerySessionInformationA(void *server, uint32_t sessionId, int infoClass,
         fail(ERROR_INVALID_PARAMETER);
         return 0;
     }
-    *buffer = strdup(login_name());
+    char signedOut[4096];
+    machine_path(signedOut, sizeof signedOut, "console-signed-out");
+    *buffer = strdup(access(signedOut, F_OK) == 0 ? "" : login_name());
     *bytes = (uint32_t)strlen(*buffer) + 1;
     return 1;
 }

@@ -182,6 +182,25 @@ namespace LoggingSDK.Tests
         }
 
         [Fact]
+        public void WithNoOneSignedInAtTheConsoleThePathsComeFromTheRunningAccount()
+        {
+            string signedOut = Path.Combine(Root, "console-signed-out");
+            File.WriteAllText(signedOut, "");
+            try
+            {
+                new CoreLogger();
+                string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                Assert.Equal(Path.Combine(profile, "Documents"), LoggerPath.LocalDocumentDataPath);
+                Assert.Equal(Path.Combine(profile, "AppData", "Local"), LoggerPath.LocalApplicationDataPath);
+            }
+            finally
+            {
+                File.Delete(signedOut);
+                LoggerPath.Initialize();
+            }
+        }
+
+        [Fact]
         public async Task IsETWSessionActiveAndTerminateETWSessionReachTheChosenSession()
         {
             Assert.False(Logger.IsETWSessionActive(true));
