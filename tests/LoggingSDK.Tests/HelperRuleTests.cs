@@ -29,15 +29,17 @@ namespace LoggingSDK.Tests
             Assert.Equal("done", noisy.Result);
         }
 
-        [Fact]
-        public void RsaEncryptLayoutIsWhatRsaDecryptReadsWithA1024BitKey()
+        [Theory]
+        [InlineData(1024)]
+        [InlineData(2048)]
+        public void RsaEncryptLayoutIsWhatRsaDecryptReadsWithTheKeysBlockSize(int keySize)
         {
-            using (var rsa = new RSACryptoServiceProvider(1024))
+            using (var rsa = new RSACryptoServiceProvider(keySize))
             {
                 byte[] plain = Encoding.UTF8.GetBytes("ETW trace " + new string('x', 100));
                 byte[] encrypted = CryptoHelper.RsaEncrypt(plain, rsa.ToXmlString(false));
 
-                Assert.Equal(112 + 256, encrypted.Length);
+                Assert.Equal(112 + 2 * keySize / 8, encrypted.Length);
                 Assert.Equal(plain, CryptoHelper.RsaDecrypt(encrypted, rsa.ToXmlString(true)));
             }
         }

@@ -54,7 +54,7 @@ namespace LoggingSDK.Helpers
             }
 
             // 공개키로 암호화
-            var rsaCsp = new RSACryptoServiceProvider();
+            using var rsaCsp = new RSACryptoServiceProvider();
             rsaCsp.FromXmlString(publicKey);
 
             // OAEP (true) must match on both sides; RsaDecrypt also passes true.
@@ -70,34 +70,33 @@ namespace LoggingSDK.Helpers
             pos += encedIv.Length;
             Array.Copy(encedKey, 0, ret, pos, encedKey.Length);
 
-            rsaCsp.Dispose(); // 해제
-
             return ret;
         }
 
         // RSA 복호화
         public static byte[] RsaDecrypt(byte[] encryptedData, string privateKey)
         {
-            // Both wrapped blocks are taken to be 128 bytes, which matches only a 1024-bit RSA
-            // key; data shorter than 256 bytes makes the array size negative and throws.
-            byte[] encedKey = new byte[128];    // 최대 길이가 고정된 AES 키 구함
-            byte[] encedIv = new byte[128];     // 최대 길이가 고정된 초기화 벡터 구함
-            byte[] encedData = new byte[encryptedData.Length - 256];    // 암호화된 데이터
-            // The key is read from the last 128 bytes and the IV from the 128 bytes before it,
-            // mirroring the order RsaEncrypt writes them.
-            Array.Copy(encryptedData, encryptedData.Length - 128, encedKey, 0, encedKey.Length);
-            Array.Copy(encryptedData, encryptedData.Length - 256, encedIv, 0, encedIv.Length);
-            Array.Copy(encryptedData, encedData, encedData.Length);
-
             // 비밀키로 복호화
-            var rsaCsp = new RSACryptoServiceProvider();
+            using var rsaCsp = new RSACryptoServiceProvider();
             rsaCsp.FromXmlString(privateKey);
+
+            // Each wrapped block is as long as the RSA key, 128 bytes for a 1024-bit key and 256
+            // for a 2048-bit one; data shorter than two blocks makes the array size negative and
+            // throws.
+            int blockSize = rsaCsp.KeySize / 8;
+            byte[] encedKey = new byte[blockSize];    // 최대 길이가 고정된 AES 키 구함
+            byte[] encedIv = new byte[blockSize];     // 최대 길이가 고정된 초기화 벡터 구함
+            byte[] encedData = new byte[encryptedData.Length - 2 * blockSize];    // 암호화된 데이터
+            // The key is read from the last block and the IV from the block before it,
+            // mirroring the order RsaEncrypt writes them.
+            Array.Copy(encryptedData, encryptedData.Length - blockSize, encedKey, 0, encedKey.Length);
+            Array.Copy(encryptedData, encryptedData.Length - 2 * blockSize, encedIv, 0, encedIv.Length);
+            Array.Copy(encryptedData, encedData, encedData.Length);
 
             // These are passed to CreateDecryptor in the same argument order that RsaEncrypt
             // passes to CreateEncryptor, so the two methods stay symmetric.
             byte[] key = rsaCsp.Decrypt(encedKey, true);
             byte[] iv = rsaCsp.Decrypt(encedIv, true);
-            rsaCsp.Dispose();
 
             byte[] dec = null;
 
