@@ -186,17 +186,29 @@ namespace WindowsTools
 
         private static int Adb(string[] args)
         {
+            // Each line of the devices file is a serial, optionally followed by the device's model.
             string devicesFile = Machine("adb", "devices");
-            string[] devices = File.Exists(devicesFile) ? File.ReadAllLines(devicesFile).Where(line => line.Trim().Length > 0).ToArray() : new string[0];
+            string[][] devices = File.Exists(devicesFile) ? File.ReadAllLines(devicesFile).Select(line => line.Split(new char[0], StringSplitOptions.RemoveEmptyEntries)).Where(words => words.Length > 0).ToArray() : new string[0][];
             string command = args.Length > 0 ? args[0] : "";
 
             if (command == "devices")
             {
                 Console.WriteLine("List of devices attached");
-                foreach (string serial in devices)
+                foreach (string[] device in devices)
                 {
-                    Console.WriteLine(serial.Trim() + "\tdevice");
+                    Console.WriteLine(device[0] + "\tdevice");
                 }
+                return 0;
+            }
+            if (command == "-s" && args.Skip(2).SequenceEqual(new[] { "shell", "getprop", "ro.product.model" }))
+            {
+                string[] device = devices.FirstOrDefault(words => words[0] == args[1]);
+                if (device == null)
+                {
+                    Console.Error.WriteLine("adb: device '" + args[1] + "' not found");
+                    return 1;
+                }
+                Console.WriteLine(device.Length > 1 ? device[1] : "");
                 return 0;
             }
             if (command == "kill-server")
@@ -209,7 +221,7 @@ namespace WindowsTools
                 {
                     return Fail("adb: no devices/emulators found");
                 }
-                string serial = devices[0].Trim();
+                string serial = devices[0][0];
                 using (ZipArchive archive = ZipFile.Open(args[1], ZipArchiveMode.Create))
                 using (var writer = new StreamWriter(archive.CreateEntry("bugreport-" + serial + ".txt").Open()))
                 {
@@ -218,7 +230,7 @@ namespace WindowsTools
                 Console.WriteLine("Bug report copied to " + args[1]);
                 return 0;
             }
-            return Usage("adb devices | bugreport <file.zip> | kill-server");
+            return Usage("adb devices | -s <serial> shell getprop ro.product.model | bugreport <file.zip> | kill-server");
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using LoggingSDK.Loggers;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -62,13 +63,15 @@ namespace LoggingSDK.Tests
         {
             string devices = Path.Combine(Root, "adb", "devices");
             Directory.CreateDirectory(Path.GetDirectoryName(devices));
-            File.WriteAllText(devices, "R3CT1234\n");
+            File.WriteAllText(devices, "R3CT1234 SM-S918N\nemulator-5554 sdk_gphone64\n");
             var startOptions = new LoggerStartOptions { Setting = LoggingSetting.Log_Android };
             try
             {
                 string archive = await Logger.CollectAsync(PcapngInto(NewFolder()), startOptions);
                 string bugReport = Assert.Single(ArchiveEntries(archive), name => name.StartsWith("Android_"));
                 Assert.Matches(@"^Android_\d{8}_\d{6}\.zip$", bugReport);
+
+                Assert.Equal(new[] { "SM-S918N", "sdk_gphone64" }, await AndroidLogger.GetAdbDeviceModelList());
             }
             finally
             {

@@ -260,8 +260,9 @@ namespace LoggingSDK.Loggers
         {
             List<string> deviceIds = new List<string>();
             
-            // Regex pattern to find "ID device"
-            string pattern = @"\b(\w+)\s+(device)\b";
+            // Regex pattern to find "ID device"; the ID is the whole serial, which may hold '-',
+            // '.' or ':' (emulator-5554, 192.168.0.2:5555)
+            string pattern = @"\b(\S+)\s+(device)\b";
             
             foreach (Match match in Regex.Matches(input, pattern))
             {
