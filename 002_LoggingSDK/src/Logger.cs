@@ -16,6 +16,7 @@ namespace LoggingSDK
         /// nothing is built before a public method is called.
         /// </summary>
         private static ILogger coreLogger;
+        private static readonly object coreLoggerLock = new object();
         /// <summary>
         /// All public methods reach the implementation through this property, never through the
         /// field, so the instance is always created before use.
@@ -24,14 +25,17 @@ namespace LoggingSDK
         {
             get
             {
-                // The first read creates the CoreLogger. Later reads return that same instance, so
-                // a session started by StartAsync is the one that CollectAsync and StopAsync later
-                // see.
-                if (coreLogger == null)
+                // The first read creates the CoreLogger, under a lock so that two first reads at
+                // once still build one. Later reads return that same instance, so a session started
+                // by StartAsync is the one that CollectAsync and StopAsync later see.
+                lock (coreLoggerLock)
                 {
-                    coreLogger = new CoreLogger();
+                    if (coreLogger == null)
+                    {
+                        coreLogger = new CoreLogger();
+                    }
+                    return coreLogger;
                 }
-                return coreLogger;
             }
         }
 
