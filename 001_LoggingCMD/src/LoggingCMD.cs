@@ -12,6 +12,7 @@ namespace LoggingCMD
             string strArguments = String.Empty;
             bool bUseShellExec = false;
             int iargCount = 2; //몇개 파라미터가 필요한가? 
+            int iExitCode = 1; // the child's exit code once it has run, else 1
 
             try
             {
@@ -32,9 +33,9 @@ namespace LoggingCMD
                     {
                         Console.WriteLine($"매개변수[{Idx}] : {args[Idx].ToString()}");
                     }
-                    // Exits with code 0 even on a wrong argument count, so callers cannot tell
-                    // usage errors from success by exit code.
-                    Environment.Exit(0);
+                    // Exits with code 1 on a wrong argument count, so callers can tell usage
+                    // errors from success by exit code.
+                    Environment.Exit(iExitCode);
                     return;
                 }
 
@@ -74,12 +75,14 @@ namespace LoggingCMD
                         Task<string> errorTask = process.StandardError.ReadToEndAsync();
                         processOutput = process.StandardOutput.ReadToEnd();
                         Console.WriteLine(processOutput);
-                        // The error text is collected but never printed, so only standard output
-                        // reaches the console.
+                        // The error text goes to this program's standard error, so standard
+                        // output still carries only the child's standard output.
                         processError = errorTask.Result;
+                        Console.Error.Write(processError);
                     }
                      
                     process.WaitForExit(); // 프로세스가 종료될 때까지 대기
+                    iExitCode = process.ExitCode;
                 }
             }
             catch (Exception ex)
@@ -87,7 +90,7 @@ namespace LoggingCMD
                 Console.WriteLine("오류 발생: " + ex.Message);
             }
 
-            Environment.Exit(0);
+            Environment.Exit(iExitCode);
         }
     }
 }

@@ -6,7 +6,7 @@ namespace LoggingSDK.Tests
 {
     public class LoggingCMDTests
     {
-        private static string RunLoggingCMD(string arguments)
+        private static string RunLoggingCMD(string arguments, int exitCode = 0)
         {
             var startInfo = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(typeof(LoggingCMDTests).Assembly.Location), "LoggingCMD.exe"), arguments)
             {
@@ -18,7 +18,7 @@ namespace LoggingSDK.Tests
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
+                Assert.Equal(exitCode, process.ExitCode);
                 return output;
             }
         }
@@ -35,7 +35,7 @@ namespace LoggingSDK.Tests
         [Fact]
         public void WithAnotherArgumentCountPrintsHowManyItNeedsAndEachArgument()
         {
-            string output = RunLoggingCMD("one two three");
+            string output = RunLoggingCMD("one two three", 1);
 
             Assert.Contains("2개 매개변수 필요.", output);
             Assert.Contains("현재 매개변수 갯수: 3", output);
