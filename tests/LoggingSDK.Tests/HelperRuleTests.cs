@@ -17,7 +17,7 @@ namespace LoggingSDK.Tests
         }
 
         [Fact]
-        public void ExecuteReportsWhetherTheProcessRanAndReturnsItsOutput()
+        public async Task ExecuteReportsWhetherTheProcessRanAndReturnsItsOutput()
         {
             Assert.False(CmdHelper.Execute("/no/such/program", ""));
             Assert.Equal("one two", CmdHelper.ExecuteAndGetOutput("/bin/echo", "one two"));
@@ -25,8 +25,8 @@ namespace LoggingSDK.Tests
 
             // More on stderr than its pipe holds, before stdout ends.
             var noisy = Task.Run(() => CmdHelper.ExecuteAndGetOutput("/bin/sh", "-c \"head -c 100000 /dev/zero | tr '\\0' x >&2; echo done\""));
-            Assert.True(noisy.Wait(TimeSpan.FromSeconds(20)));
-            Assert.Equal("done", noisy.Result);
+            Assert.Same(noisy, await Task.WhenAny(noisy, Task.Delay(TimeSpan.FromSeconds(20))));
+            Assert.Equal("done", await noisy);
         }
 
         [Theory]
