@@ -355,7 +355,7 @@ namespace LoggingSDK
 
             // Only when the remaining source flags are still set does the run return to Idle and
             // the setting reset to ETW only. When this is called from Logger_LogCollected, the
-            // flags are already cleared at this point.
+            // flags are still set at this point, because ResetLoggingFinished runs after it.
             if (isWindowsNetTraceLoggingFinished && isWindowsBluetoothLoggingFinished && isFolderCopyLoggingFinished && isAndroidLoggingFinished && isWindowsEventLoggingFinished)
             {
                 logState = LogState.LogIdleState;
