@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace LoggingSDK.Tests
@@ -34,6 +35,8 @@ namespace LoggingSDK.Tests
         }
 
         protected readonly List<string> sdkLog = new List<string>();
+        private bool lockEtlUntilRetry;
+        private FileStream lockedEtl;
 
         protected StandInMachine()
         {
@@ -47,7 +50,23 @@ namespace LoggingSDK.Tests
             {
                 sdkLog.Add(line);
             }
+
+            Match converter = Regex.Match(line, "(?:etl2pcapng|BTETLParse) 명령 : .*\"([^\"]+\\.etl)\"");
+            if (lockEtlUntilRetry && converter.Success && lockedEtl == null)
+            {
+                lockedEtl = new FileStream(converter.Groups[1].Value, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            }
+            else if (line.Contains("Retrying"))
+            {
+                lockedEtl?.Dispose();
+            }
         }
+
+        /// <summary>
+        /// Holds the .etl that a converter was just run on open, as a process still writing it
+        /// would, until the logger says it retries.
+        /// </summary>
+        protected void LockEtlUntilRetry() => lockEtlUntilRetry = true;
 
         protected string SessionFile(string sessionName) => Path.Combine(Root, "etw", sessionName);
 
@@ -86,6 +105,7 @@ namespace LoggingSDK.Tests
         public void Dispose()
         {
             Log.LogUpdated -= OnLog;
+            lockedEtl?.Dispose();
             WaitFor(() => Logger.GetState() == LogState.LogIdleState || Logger.GetState() == LogState.LogLoggingState);
             Logger.StopAsync(true).Wait();
             Logger.TerminateETWSession(true);

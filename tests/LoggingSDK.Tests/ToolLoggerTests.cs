@@ -36,6 +36,14 @@ namespace LoggingSDK.Tests
             Assert.Single(Directory.GetFiles(netshSessions));
             await Logger.StopAsync();
             Assert.Empty(Directory.GetFiles(netshSessions));
+
+            // An ETL that netsh still holds after the stop is collected on a retry that does not
+            // stop the session again.
+            await StartAndWait(LoggingSetting.Log_Network);
+            LockEtlUntilRetry();
+            string retried = await Logger.CollectAsync(PcapngInto(NewFolder()));
+            Assert.Single(ArchiveEntries(retried), name => name.StartsWith("NetTracing_") && name.EndsWith(".etl"));
+            Assert.DoesNotContain(sdkLog, line => line.Contains("There is no trace session currently in progress."));
         }
 
         [Fact]

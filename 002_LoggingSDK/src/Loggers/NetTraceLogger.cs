@@ -110,6 +110,7 @@ namespace LoggingSDK.Loggers
 
         private Process? windowsNetTraceLoggingStopProcess;
         private bool IsPcapngEnabled;
+        private bool isNetshTraceStopped;
 
         /// <summary>
         /// Returns false only when an exception is thrown or the ETL is still locked after
@@ -125,7 +126,10 @@ namespace LoggingSDK.Loggers
             bool ret = false;
             try
             {
-                if (CmdHelper.Execute(NetshFileName, GetStopArgument(), !FileHelper.IsAdmin))
+                // A retry finds the session already stopped, so netsh stop runs only until it has
+                // gone through once.
+                isNetshTraceStopped = isNetshTraceStopped || CmdHelper.Execute(NetshFileName, GetStopArgument(), !FileHelper.IsAdmin);
+                if (isNetshTraceStopped)
                 {
 
                     if (IsPcapngEnabled)
@@ -173,6 +177,7 @@ namespace LoggingSDK.Loggers
         public void Stop(bool isPcapngEnabled)
         {
             this.IsPcapngEnabled = isPcapngEnabled;
+            isNetshTraceStopped = false;
 
             int retryCount = 0; // 현재까지 시도 횟수
             const int maxAttempts = 5; // 최대 시도 횟수
