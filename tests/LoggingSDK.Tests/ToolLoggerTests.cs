@@ -64,6 +64,15 @@ namespace LoggingSDK.Tests
             Assert.True(File.Exists(recording));
             await Logger.StopAsync();
             Assert.False(File.Exists(recording));
+
+            // An .etl that wpr still holds after the stop is converted on a retry that does not
+            // stop the recording again.
+            await StartAndWait(LoggingSetting.Log_BT);
+            LockEtlUntilRetry();
+            string retried = await Logger.CollectAsync(PcapngInto(NewFolder()));
+            etl = Assert.Single(ArchiveEntries(retried), name => name.StartsWith("BthTracing_") && name.EndsWith(".etl"));
+            Assert.Contains(Path.ChangeExtension(etl, ".pcapng"), ArchiveEntries(retried));
+            Assert.DoesNotContain(sdkLog, line => line.Contains("There are no trace profiles running."));
         }
 
         [Fact]

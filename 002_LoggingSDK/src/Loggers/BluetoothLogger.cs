@@ -36,6 +36,7 @@ namespace LoggingSDK.Loggers
 
         private Thread windowsBluetoothLoggingStartThread;
         private bool IsPcapngEnabled;
+        private bool isWprTraceStopped;
 
         public event EventHandler<string> LogCollected;
         public event EventHandler<string> LogStarted;
@@ -88,8 +89,10 @@ namespace LoggingSDK.Loggers
             try
             {
                 // Conversion runs only when wpr reported success and pcapng output was requested;
-                // otherwise it goes straight to completion.
-                if (CmdHelper.Execute(WprFileName, GetStopArgument(), runningAdmin) && IsPcapngEnabled)
+                // otherwise it goes straight to completion. A retry finds the recording already
+                // stopped, so wpr stop runs only until it has gone through once.
+                isWprTraceStopped = isWprTraceStopped || CmdHelper.Execute(WprFileName, GetStopArgument(), runningAdmin);
+                if (isWprTraceStopped && IsPcapngEnabled)
                 {
                     CmdHelper.Execute(EtlToBTPcapngToolFullPath, GetBTConvertToPcapngArgument(), false);
                     string convertFile = Path.Combine(BluetoothEtlFileFullPath, $@"{Path.GetFileNameWithoutExtension(BTFileName)}.{PcapngExtensionName}");
@@ -126,6 +129,7 @@ namespace LoggingSDK.Loggers
         public void Stop(bool isPcapngEnabled)
         {
             IsPcapngEnabled = isPcapngEnabled;
+            isWprTraceStopped = false;
             // The name is fixed before the retries, so every attempt targets the same file, e.g.
             // BthTracing_20240101_093000.etl.
             this.BTFileName = Path.GetFileNameWithoutExtension(BluetoothEtlFileName) + "_"
