@@ -734,11 +734,10 @@ namespace LoggingSDK
                 etwLogger?.GetLog();
             }
 
-            // This runs after GetLog has written the file, so encryption and text export see the
-            // complete trace. CreateTxt still gets the .etl path even when encryption has deleted
-            // that file.
-            SourcefilefullName = Encrypt(filePath);
+            // This runs after GetLog has written the file, so text export and encryption see the
+            // complete trace. The text export comes first, as encryption deletes the .etl.
             CreateTxt(filePath);
+            SourcefilefullName = Encrypt(filePath);
 
             Log.Write("■■■ ETW 로그 취합 종료");
 
@@ -1049,9 +1048,9 @@ namespace LoggingSDK
                         Log.Write("◈◈◈ 수집된 ETW 로그를 파일로 획득합니다. ◈◈◈");
                         etwLogger.GetLog();
 
-                        SourcefilefullName = Encrypt(etwLogger.OutputFilePath);
-
                         CreateTxt(etwLogger.OutputFilePath);
+
+                        SourcefilefullName = Encrypt(etwLogger.OutputFilePath);
 
                         Log.Write("■■■ ETW 로그 취합 종료");
                         Logger_LogCollected(this, "isWindowsETWLoggingFinished");
