@@ -44,6 +44,9 @@ namespace LoggingSDK.Tests
         [Fact]
         public async Task CollectAsyncZipsTheFlushedTraceIntoTheLogDirectoryAndShowsIt()
         {
+            // An earlier test's collect shows its folder 500 ms later, on a timer that would take
+            // this collect's place; it has fired once this wait is over.
+            await Task.Delay(600);
             await Logger.StartAsync();
             string folder = NewFolder();
             string callbackPath = null;
