@@ -50,7 +50,7 @@ namespace LoggingSDK
         private List<Task> tasks = new List<Task>();
         private string AddUserFileName = string.Empty;
         private bool openLogFolder = false;
-        private int circularBufferMB = 10;
+        private int circularBufferMB = Constants.CircularBufferMB;
         private List<LogChannelItem> channels;
         private string LogDirectory = string.Empty;
         private LoggingSetting loggingSetting = LoggingSetting.Log_ETW;
@@ -110,7 +110,7 @@ namespace LoggingSDK
                 return Constants.AppDomainSessionName;
             }
 
-            return "QuavilorMobileLoggingSession";
+            return Constants.SharedSessionName;
         }
 
         public bool IsETWSessionActive(bool useSharedSession = true)
@@ -493,7 +493,7 @@ namespace LoggingSDK
                 InteropService.Wow64DisableWow64FsRedirection(ref xOldValue);
             }
 
-            CmdHelper.Execute("pktmon", "etl2txt \"" + etlFilePath + "\"", false);
+            CmdHelper.Execute(Constants.PacketMonitor, "etl2txt \"" + etlFilePath + "\"", false);
 
             if (!File.Exists(outputTxtPath))
             {
@@ -761,8 +761,8 @@ namespace LoggingSDK
             if (logState == LogState.LogLoggingPreparationState)
             {
                 int attempt = 0;
-                int maxRetries = 3;
-                int timeDelay = 2000;
+                int maxRetries = Constants.MaxRetries;
+                int timeDelay = Constants.TimeDelay;
                 bool success = false;
 
                 while (attempt <= maxRetries && success == false)
@@ -937,7 +937,7 @@ namespace LoggingSDK
 
         private bool ExportSystemEventLog()
         {
-            if (ExportEventLog("System", GetEvtExportLogTargetFilePath("System.evtx")) == false)
+            if (ExportEventLog(Constants.SystemEventLogChannelPath, GetEvtExportLogTargetFilePath(Constants.SystemEventLogTargetFileName)) == false)
             {
                 // GetLastError is read right after the failed export, before any other call can
                 // overwrite the error code.
@@ -951,7 +951,7 @@ namespace LoggingSDK
 
         private bool ExportApplicationEventLog()
         {
-            if (ExportEventLog("Application", GetEvtExportLogTargetFilePath("Application.evtx")) == false)
+            if (ExportEventLog(Constants.ApplicationEventLogChannelPath, GetEvtExportLogTargetFilePath(Constants.ApplicationEventLogTargetFileName)) == false)
             {
                 uint errorCode = InteropService.GetLastError();
                 Log.Write($"Application Event Log Export Error : {errorCode}");
@@ -963,7 +963,7 @@ namespace LoggingSDK
 
         private bool ExportWLANAutoConfigEventLog()
         {
-            if (ExportEventLog("Microsoft-Windows-WLAN-AutoConfig/Operational", GetEvtExportLogTargetFilePath("WLAN_AutoConfig.evtx")) == false)
+            if (ExportEventLog(Constants.WLANAutoConfigEventLogChannelPath, GetEvtExportLogTargetFilePath(Constants.WLANAutoConfigEventLogTargetFileName)) == false)
             {
                 uint errorCode = InteropService.GetLastError();
                 Log.Write($"WLAN AutoConfig Event Log Export Error : {errorCode}");
@@ -975,9 +975,9 @@ namespace LoggingSDK
 
         private bool ExportEventLog(string channelPath, string targetFilePath)
         {
-            // The final flag value 1 and the query limit each export to the time range built by
-            // GetExportEventLogQuery.
-            return InteropService.EvtExportLog(IntPtr.Zero, channelPath, GetExportEventLogQuery(), targetFilePath, 1);
+            // The flag marks the path as a channel, and the query limits each export to the time
+            // range built by GetExportEventLogQuery.
+            return InteropService.EvtExportLog(IntPtr.Zero, channelPath, GetExportEventLogQuery(), targetFilePath, Constants.EvtExportLogFlags_ChannelPath);
         }
 
         /// <summary>
@@ -1156,7 +1156,7 @@ namespace LoggingSDK
             string saveFolder = GetLogCollectionFolderPath();
             // The name is built from the process name, "_log_" and the local time to the second.
             // Two calls within the same second give the same path.
-            return Path.Combine(saveFolder, prefixName + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".etl");
+            return Path.Combine(saveFolder, prefixName + DateTime.Now.ToString(Constants.DateTimeStringFormat) + Constants.EtlLogExtension);
         }
 
         private string GetEvtExportLogTargetFilePath(string fileName)
@@ -1166,7 +1166,7 @@ namespace LoggingSDK
 
         private string GetWindowsEventDestinationFolder()
         {
-            return Path.Combine(GetLogCollectionFolderPath(), "WindowsEvent");
+            return Path.Combine(GetLogCollectionFolderPath(), Constants.WindowsEventFolderName);
         }
 
         private string GetZipFilePath(string filePath)
@@ -1174,7 +1174,7 @@ namespace LoggingSDK
             // The archive name is the source file name without extension, plus the optional
             // "_suffix", plus ".zip". For example, "app_log_20240101_120000.sfel" with suffix
             // "run1" gives "app_log_20240101_120000_run1.zip".
-            string zippedFileName = System.IO.Path.GetFileNameWithoutExtension(filePath) + AddUserFileName + ".zip";
+            string zippedFileName = System.IO.Path.GetFileNameWithoutExtension(filePath) + AddUserFileName + Constants.ZipExtension;
             return System.IO.Path.Combine(GetLogCollectionRootFolderPath(), zippedFileName);
         }
 
@@ -1182,8 +1182,8 @@ namespace LoggingSDK
         {
             // The last four characters are cut off whatever they are, so the input must end in
             // ".etl". For example, "x.etl" gives "x.sfel".
-            var lengthEtl = ".etl".Length;
-            return filePath.Remove(filePath.Length - lengthEtl, lengthEtl) + ".sfel";
+            var lengthEtl = Constants.EtlLogExtension.Length;
+            return filePath.Remove(filePath.Length - lengthEtl, lengthEtl) + Constants.SfelLogExtension;
         }
 
         private void CopyOtherLogToLoggerFolder(OtherLog otherLog)
@@ -1381,12 +1381,12 @@ namespace LoggingSDK
             if (useSharedSession)
             {
                 channels = Preset.SelectChannel(LoggingApplication.Log_All_App);
-                circularBufferMB = 50;
+                circularBufferMB = Constants.SharedCircularBufferMB;
             }
             else
             {
                 channels = Preset.SelectChannel(options.Application);
-                circularBufferMB = options.MaxFileSizeMB > 0 ? options.MaxFileSizeMB : 10;
+                circularBufferMB = options.MaxFileSizeMB > 0 ? options.MaxFileSizeMB : Constants.CircularBufferMB;
             }
         }
 
@@ -1519,7 +1519,7 @@ namespace LoggingSDK
 
                 // StartTrace is used only as a probe here. A return of 183 is taken to mean a
                 // session with this name is already running, so no ControlTrace query is needed.
-                if (result == 183)
+                if (result == (int)InteropService.ERROR_CODE.ALREADY_EXISTS)
                 {
                     return true;
                 }
@@ -1562,7 +1562,7 @@ namespace LoggingSDK
         {
             // Access denied gets its own message, because querying a session that another process
             // owns fails this way.
-            if (result == 5)                // Access Denied
+            if (result == (int)InteropService.ERROR_CODE.ACCESS_DENIED)
             {
                 Log.Write($"ControlTrace Error : ACCESS DENIED");
                 return;
@@ -1625,7 +1625,7 @@ namespace LoggingSDK
                 windowsNetTraceLogger.isStartedName = "isWindowsNetTraceLoggingStarted";
             }
 
-            var fileName = Path.GetFileNameWithoutExtension(NetTraceLogger.NetTraceEtlFileName) + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".etl";
+            var fileName = Path.GetFileNameWithoutExtension(NetTraceLogger.NetTraceEtlFileName) + "_" + DateTime.Now.ToString(Constants.DateTimeStringFormat) + Constants.EtlLogExtension;
             windowsNetTraceLogger.Start(fileName);
         }
 
@@ -1692,8 +1692,8 @@ namespace LoggingSDK
             }
 
             int attempt = 0;
-            int maxRetries = 3;
-            int timeDelay = 2000;
+            int maxRetries = Constants.MaxRetries;
+            int timeDelay = Constants.TimeDelay;
             bool success = false;
 
             while (attempt <= maxRetries && success == false)
