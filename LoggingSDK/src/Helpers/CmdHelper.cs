@@ -12,33 +12,33 @@ namespace LoggingSDK.Helpers
         {
             // Every helper here runs through cmd.exe with quoted paths, so paths with spaces
             // survive; quotes inside a path are stripped rather than escaped.
-            Execute("cmd.exe", "/C mkdir " + QuoteArgument(folderPath));
+            Execute(Constants.Cmd, "/C mkdir " + QuoteArgument(folderPath));
         }
 
         public static void XcopyFolder(string sourceFolder, string destinationFolder)
         {
             // /E copies subfolders including empty ones, /I treats the destination as a folder,
             // and /Y overwrites without asking.
-            Execute("cmd.exe", $"/C xcopy {QuoteArgument(sourceFolder)} {QuoteArgument(destinationFolder)} /E /I /Y");
+            Execute(Constants.Cmd, $"/C xcopy {QuoteArgument(sourceFolder)} {QuoteArgument(destinationFolder)} /E /I /Y");
         }
 
         public static void XcopyFiles(string sourceFolder, string destinationFolder)
         {
-            Execute("cmd.exe", $"/C xcopy {QuoteArgument(sourceFolder + "\\*.*")} {QuoteArgument(destinationFolder)} /Y");
+            Execute(Constants.Cmd, $"/C xcopy {QuoteArgument(sourceFolder + "\\*.*")} {QuoteArgument(destinationFolder)} /Y");
         }
         public static void CopyFile(string sourceFolder, string destinationFolder)
         {
-            Execute("cmd.exe", $"/C copy {QuoteArgument(sourceFolder)} {QuoteArgument(destinationFolder)} /Y");
+            Execute(Constants.Cmd, $"/C copy {QuoteArgument(sourceFolder)} {QuoteArgument(destinationFolder)} /Y");
         }
 
         public static void DeleteFolder(string folderPath)
         {
-            Execute("cmd.exe", "/C rd /s /q " + QuoteArgument(folderPath));
+            Execute(Constants.Cmd, "/C rd /s /q " + QuoteArgument(folderPath));
         }
 
         public static void DeleteFile(string filePath)
         {
-            Execute("cmd.exe", "/C del /f /q " + QuoteArgument(filePath));
+            Execute(Constants.Cmd, "/C del /f /q " + QuoteArgument(filePath));
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace LoggingSDK.Helpers
 
                 FileHelper.SaveFile(tempFilePath, binary);
 
-                Execute("cmd.exe", "/C copy /B " + QuoteArgument(tempFilePath) + " " + QuoteArgument(destinationPath) + " /Y");
+                Execute(Constants.Cmd, "/C copy /B " + QuoteArgument(tempFilePath) + " " + QuoteArgument(destinationPath) + " /Y");
 
                 if (File.Exists(tempFilePath))
                 {
@@ -166,7 +166,7 @@ namespace LoggingSDK.Helpers
             {
                 // "runas" asks Windows for elevation, which can show a consent prompt; declining
                 // it throws and is logged as a failure.
-                startInfo.Verb = "runas";
+                startInfo.Verb = Constants.RunAsAdministratorVerb;
                 return startInfo;
             }
 
@@ -175,7 +175,7 @@ namespace LoggingSDK.Helpers
 
             // Output from pktmon is read as UTF-8, while other tools use the default console
             // encoding.
-            if (filePath.Contains("pktmon"))
+            if (filePath.Contains(Constants.PacketMonitor))
             {
                 startInfo.StandardOutputEncoding = Encoding.UTF8;
             }

@@ -47,7 +47,7 @@ namespace LoggingSDK.Loggers
         public BluetoothLogger()
         {
             LoggingToolFolderWprpFullPath = Path.Combine(LoggerPath.LoggingToolLibraryPath, BluetoothTracingRecordingProfileFileName);
-            LoggingToolFolderBTETLFullPath = Path.Combine(LoggerPath.LoggingToolLibraryPath, "BTETLParse.exe");
+            LoggingToolFolderBTETLFullPath = Path.Combine(LoggerPath.LoggingToolLibraryPath, EtlToBTPcapngToolFileName);
             EtlToBTPcapngToolFullPath = Path.Combine(LoggerPath.LoggingToolLibraryPath, EtlToBTPcapngToolFileName);
         }
 
@@ -133,13 +133,13 @@ namespace LoggingSDK.Loggers
             // The name is fixed before the retries, so every attempt targets the same file, e.g.
             // BthTracing_20240101_093000.etl.
             this.BTFileName = Path.GetFileNameWithoutExtension(BluetoothEtlFileName) + "_"
-                               + DateTime.Now.ToString("yyyyMMdd_HHmmss")
+                               + DateTime.Now.ToString(Constants.DateTimeStringFormat)
                                + Path.GetExtension(BluetoothEtlFileName);
 
 
             int retryCount = 0;
-            int maxRetries = 3;  // 최대 재시도 횟수
-            int retryDelayInMilliseconds = 2000;  // 재시도 간격 (밀리초)
+            int maxRetries = Constants.MaxRetries;  // 최대 재시도 횟수
+            int retryDelayInMilliseconds = Constants.TimeDelay;  // 재시도 간격 (밀리초)
             bool success = false;
 
             // 최대 3번 재시도
@@ -191,7 +191,7 @@ namespace LoggingSDK.Loggers
 
         private string GetForceStopArgument()
         {
-            return LoggingCancelOption ?? "";
+            return LoggingCancelOption;
         }
 
         private string GetBTConvertToPcapngArgument()

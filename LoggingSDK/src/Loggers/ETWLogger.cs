@@ -166,9 +166,8 @@ namespace LoggingSDK.Loggers
         /// <param name="result">result값 = ControlTrace에서 반환된 값</param>
         private static bool IsLogFileCreated(int result)
         {
-            const int ERROR_MORE_DATA = 0xEA;
             // ERROR_MORE_DATA (0xEA) is treated as success, since the flush still happens.
-            return result == 0 || result == ERROR_MORE_DATA;
+            return result == (int)ERROR_CODE.NONE || result == (int)ERROR_CODE.MORE_DATA;
         }
 
         private bool StartTraceLog(string sessionName, string filePath, List<LogChannelItem> channels,int circularBufferMB)
@@ -207,7 +206,7 @@ namespace LoggingSDK.Loggers
             FreeHGlobal(pProperties);
 
             LogTraceResult(result);
-            if (result != 0) // SUCCESS
+            if (result != (uint)ERROR_CODE.NONE)
             {
                 return false;
             }
@@ -257,7 +256,7 @@ namespace LoggingSDK.Loggers
                 var status = EnableTrace(EVENT_CONTROL_CODE_ENABLE_PROVIDER, 0, 
                                   TRACE_LEVEL_VERBOSE, ref providerGuid, sessionHandle);
                 
-                if (status != 0) // SUCCESS
+                if (status != (uint)ERROR_CODE.NONE)
                 {
                     Log.Write($@"Failed to enable provider. Status: {status}");
                     // The first failure stops the loop; providers already enabled stay enabled in

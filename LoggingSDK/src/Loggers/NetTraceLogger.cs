@@ -181,7 +181,7 @@ namespace LoggingSDK.Loggers
 
             int retryCount = 0; // 현재까지 시도 횟수
             const int maxAttempts = 5; // 최대 시도 횟수
-            const int delayBetweenAttempts = 2000; // 시도 간의 대기 시간 (밀리초)
+            const int delayBetweenAttempts = Constants.TimeDelay; // 시도 간의 대기 시간 (밀리초)
             bool succeeded = false; // 명령 성공 여부
 
             while (retryCount < maxAttempts && !succeeded)
