@@ -31,7 +31,7 @@ namespace LoggingCMD
                         $"현재 매개변수 갯수: {args.Length}");
                     for (int Idx = 0; Idx < args.Length; Idx++)
                     {
-                        Console.WriteLine($"매개변수[{Idx}] : {args[Idx].ToString()}");
+                        Console.WriteLine($"매개변수[{Idx}] : {args[Idx]}");
                     }
                     // Exits with code 1 on a wrong argument count, so callers can tell usage
                     // errors from success by exit code.

@@ -26,7 +26,7 @@ namespace LoggingSDK
         /// and resets it when it finishes.
         /// </summary>
         private static Stopwatch timer = new Stopwatch();
-        private string prefixName = System.IO.Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName) + "_log_";
+        private string prefixName = Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName) + "_log_";
 
         private bool isWindowsBluetoothLoggingStarted = false;
         private bool isWindowsNetTraceLoggingStarted = false;
@@ -364,12 +364,9 @@ namespace LoggingSDK
             }
 
             // collect 완료후 호출할 콜백
-            if (this != null)
-            {
-                // The callback gets the final archive path. This may be the fallback path or the
-                // path inside the collection root.
-                LogCollected?.Invoke(this, DestfilefullName);
-            }
+            // The callback gets the final archive path. This may be the fallback path or the path
+            // inside the collection root.
+            LogCollected?.Invoke(this, DestfilefullName);
         }
 
         private string ZipFile(string filePath)
@@ -379,7 +376,7 @@ namespace LoggingSDK
 
             try
             {
-                if (!System.IO.Directory.Exists(logCollectionFolderPath))
+                if (!Directory.Exists(logCollectionFolderPath))
                 {
                     Log.Write("에러(zipFile) : 로깅 폴더 없음: " + Log.MaskUserNameFromPath(logCollectionFolderPath));
                     return null;
@@ -721,7 +718,7 @@ namespace LoggingSDK
             {
                 etwLogger.SessionName = GetSessionName(useSharedSession);
                 etwLogger.OutputFilePath = filePath;
-                etwLogger?.GetLog();
+                etwLogger.GetLog();
             }
             else
             {
@@ -731,7 +728,7 @@ namespace LoggingSDK
 
                 etwLogger.SessionName = GetSessionName(useSharedSession);
                 etwLogger.OutputFilePath = filePath;
-                etwLogger?.GetLog();
+                etwLogger.GetLog();
             }
 
             // This runs after GetLog has written the file, so text export and encryption see the
@@ -1174,8 +1171,8 @@ namespace LoggingSDK
             // The archive name is the source file name without extension, plus the optional
             // "_suffix", plus ".zip". For example, "app_log_20240101_120000.sfel" with suffix
             // "run1" gives "app_log_20240101_120000_run1.zip".
-            string zippedFileName = System.IO.Path.GetFileNameWithoutExtension(filePath) + AddUserFileName + Constants.ZipExtension;
-            return System.IO.Path.Combine(GetLogCollectionRootFolderPath(), zippedFileName);
+            string zippedFileName = Path.GetFileNameWithoutExtension(filePath) + AddUserFileName + Constants.ZipExtension;
+            return Path.Combine(GetLogCollectionRootFolderPath(), zippedFileName);
         }
 
         private string GetEncryptedFilePath(string filePath)
@@ -1202,7 +1199,7 @@ namespace LoggingSDK
 
         private string GetOtherLogPath(string otherLogRelativePath)
         {
-            string otherLogPath = System.IO.Path.Combine(GetLogCollectionFolderPath(), otherLogRelativePath);
+            string otherLogPath = Path.Combine(GetLogCollectionFolderPath(), otherLogRelativePath);
             // If the relative path forms an invalid path, the files are copied straight into the
             // collection folder instead.
             if (FileHelper.IsVaildPath(otherLogPath) == false)
@@ -1268,7 +1265,7 @@ namespace LoggingSDK
             if (openLogFolder)
             {
                 var folderPath = GetLogResultFolder((string)filePath);
-                var fileName = System.IO.Path.GetFileName((string)filePath);
+                var fileName = Path.GetFileName((string)filePath);
 
                 if (ExplorerHelper.Show(folderPath, fileName) == false)
                 {
@@ -1441,7 +1438,7 @@ namespace LoggingSDK
             }
         }
 
-        private async System.Threading.Tasks.Task StartETWLog()
+        private async Task StartETWLog()
         {
             var fileName = GetCurrentEtlLogFilePath();
 
@@ -1463,7 +1460,7 @@ namespace LoggingSDK
             Log.Write("▶▶▶ ETW 수신 시작: " + Log.MaskUserNameFromPath(fileName));
         }
 
-        private async System.Threading.Tasks.Task StartETWLogBySessionKind(string sessionName, string fileName)
+        private async Task StartETWLogBySessionKind(string sessionName, string fileName)
         {
             // The shared session may already run for another process. In that case it is reused,
             // and the started signal is raised by hand so that AllLoggingStarted can become true
@@ -1775,7 +1772,7 @@ namespace LoggingSDK
             isWindowsBluetoothLoggingFinished = false;
         }
 
-        private async System.Threading.Tasks.Task RunStopLoggingAsync(bool stopETW)
+        private async Task RunStopLoggingAsync(bool stopETW)
         {
             AddStopETWLoggingTask(stopETW);
             AddStopNetworkLoggingTask();

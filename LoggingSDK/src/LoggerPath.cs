@@ -118,19 +118,19 @@ namespace LoggingSDK
             string currentProcessName = Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName);
             if (currentProcessName.Contains(Constants.QuavilorFlow))
             {
-                return Path.Combine(LoggerPath.LocalApplicationDataPath, QuavilorFlowLocalStateFolder);
+                return Path.Combine(LocalApplicationDataPath, QuavilorFlowLocalStateFolder);
             }
             else if (currentProcessName.Contains(Constants.SecondScreen))
             {
-                return Path.Combine(LoggerPath.LocalApplicationDataPath, SecondScreenLocalStateFolder);
+                return Path.Combine(LocalApplicationDataPath, SecondScreenLocalStateFolder);
             }
             else if (currentProcessName.Contains(Constants.MultiControl))
             {
-                return Path.Combine(LoggerPath.LocalApplicationDataPath, MultiControlLocalStateFolder);
+                return Path.Combine(LocalApplicationDataPath, MultiControlLocalStateFolder);
             }
             else if (currentProcessName == Constants.SampleAppName)
             {
-                return Path.Combine(LoggerPath.LocalApplicationDataPath, LoggingWinUI3LocalStateFolder);
+                return Path.Combine(LocalApplicationDataPath, LoggingWinUI3LocalStateFolder);
             }
             // Any other process uses the console user's Documents folder as the candidate.
             return LocalDocumentDataPath;

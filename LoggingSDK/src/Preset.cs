@@ -225,26 +225,26 @@ namespace LoggingSDK
         /// Maps the application choice to its channel list. Enum values not handled in the switch
         /// keep the full thirteen-channel default.
         /// </summary>
-        internal static System.Collections.Generic.List<LogChannelItem> SelectChannel(LoggingApplication application)
+        internal static List<LogChannelItem> SelectChannel(LoggingApplication application)
         {
             // Default for any value the switch does not list.
-            System.Collections.Generic.List<LogChannelItem> channels = LoggingSDK.Preset.QuavilorFlow_SecondScreen_MultiControl_Channels;// default
+            List<LogChannelItem> channels = QuavilorFlow_SecondScreen_MultiControl_Channels;
             switch (application)
             {
                 case LoggingApplication.Log_QuavilorFlow:
-                    channels = LoggingSDK.Preset.QuavilorFlowApp_Channel;
+                    channels = QuavilorFlowApp_Channel;
                     break;
                 case LoggingApplication.Log_SecondScreen:
-                    channels = LoggingSDK.Preset.SecondScreen_Channels;
+                    channels = SecondScreen_Channels;
                     break;
                 case LoggingApplication.Log_MultiContrtol:
-                    channels = LoggingSDK.Preset.MultiControl_Channel;
+                    channels = MultiControl_Channel;
                     break;
                 case LoggingApplication.Log_SecondScreen_MultiControl:
-                    channels = LoggingSDK.Preset.SecondScreen_MultiControl_Channels;
+                    channels = SecondScreen_MultiControl_Channels;
                     break;
                 case LoggingApplication.Log_All_App:
-                    channels = LoggingSDK.Preset.QuavilorFlow_SecondScreen_MultiControl_Channels;
+                    channels = QuavilorFlow_SecondScreen_MultiControl_Channels;
                     break;
             }
             // Returns the shared preset list itself, not a copy. A caller that modifies it changes

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.IO;
@@ -58,8 +57,8 @@ namespace LoggingSDK.Helpers
             rsaCsp.FromXmlString(publicKey);
 
             // OAEP (true) must match on both sides; RsaDecrypt also passes true.
-            byte[] encedIv = rsaCsp.Encrypt(iv.ToArray(), true);
-            byte[] encedKey = rsaCsp.Encrypt(key.ToArray(), true);
+            byte[] encedIv = rsaCsp.Encrypt(iv, true);
+            byte[] encedKey = rsaCsp.Encrypt(key, true);
 
             // 암호화된 데이터 / 초기화 벡터 / AES 암호화 키
             ret = new byte[enc.Length + encedIv.Length + encedKey.Length];

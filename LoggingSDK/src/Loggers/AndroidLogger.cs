@@ -103,7 +103,7 @@ namespace LoggingSDK.Loggers
         {
             // The timestamp has second resolution, so two reports started within the same second
             // get the same name, e.g. Android_20240101_093000.zip.
-            androidLogPath = Path.Combine(logFolderPath, $@"{AdbBugReportFilePrefix}{DateTime.Now.ToString(DateTimeStringFormat)}{AdbBugReportFileExtension}") ?? "";
+            androidLogPath = Path.Combine(logFolderPath, $@"{AdbBugReportFilePrefix}{DateTime.Now.ToString(DateTimeStringFormat)}{AdbBugReportFileExtension}");
             Log.Write(@"▷▷▷ Android 로그 Path 생성 : " + Log.MaskUserNameFromPath(androidLogPath));
 
             try
@@ -215,7 +215,7 @@ namespace LoggingSDK.Loggers
             Thread.Sleep(1000);
         }
 
-        public static async Task<System.Collections.Generic.List<string>> GetAdbDeviceModelList()
+        public static async Task<List<string>> GetAdbDeviceModelList()
         {
             // Static entry point: it extracts adb itself because no constructor may have run, then
             // removes the whole tool folder afterwards.

@@ -124,7 +124,7 @@ namespace LoggingSDK.Loggers
                 // offsets must match the sizes used in sz.
                 properties.LogFileNameOffset = (uint)(structSize + strSize);
 
-                pProperties = AllocHGlobal((int)sz);
+                pProperties = AllocHGlobal(sz);
                 StructureToPtr(properties, pProperties, true);
                 
                 // Paths longer than MAX_PATH throw here and are caught below; a shorter path
@@ -183,7 +183,7 @@ namespace LoggingSDK.Loggers
             properties.Wnode = new WNODE_HEADER();
             properties.Wnode.BufferSize = (uint)sz;
             properties.Wnode.Flags = WNODE_FLAG_TRACED_GUID;
-            properties.Wnode.Guid = System.Guid.Empty;
+            properties.Wnode.Guid = Guid.Empty;
             // ClientContext 1 selects the QPC timestamp clock.
             properties.Wnode.ClientContext = 1; // QPC clock resolution
             uint bufferSize = (uint)Math.Ceiling(1024.0 * circularBufferMB / ATTEMPTED_BUFFER_COUNT / DEFAULT_CHUNKED_LOG_MB);

@@ -215,7 +215,7 @@ namespace LoggingSDK.Loggers
                 return;
             }
 
-            Log.Write(e.Data ?? "");
+            Log.Write(e.Data);
         }
         private void Logger_ErrorDataReceived(object sender, DataReceivedEventArgs e)
         {
@@ -224,7 +224,7 @@ namespace LoggingSDK.Loggers
                 return;
             }
 
-            Log.Write(e.Data ?? "");
+            Log.Write(e.Data);
         }
         private void windowsNetTraceLoggingStopProcess_Exited(object? sender, EventArgs e)
         {
@@ -295,12 +295,12 @@ namespace LoggingSDK.Loggers
         private string GetNetTraceEtlFileFullPath()
         {
 
-            return Path.Combine(LoggerPath.LogNetTraceFolder, etlFileName) ?? "";
+            return Path.Combine(LoggerPath.LogNetTraceFolder, etlFileName);
         }
 
         private string GetPcapngFileFullPath()
         {
-            return Path.Combine(LoggerPath.LogNetTraceFolder, sessionName + "." + PcapngExtensionName) ?? "";
+            return Path.Combine(LoggerPath.LogNetTraceFolder, sessionName + "." + PcapngExtensionName);
         }
 
         /// <summary>
