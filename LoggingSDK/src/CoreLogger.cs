@@ -552,7 +552,7 @@ namespace LoggingSDK
 
             // Options are applied before collecting, because the finish callbacks read the target
             // folder, the flags and the callback from these fields.
-            IsCollectionSetting(collectOptions);
+            ApplyCollectionSetting(collectOptions);
 
             return await Task.Run(async () =>
             {
@@ -619,7 +619,7 @@ namespace LoggingSDK
 
             ClearAndCreateSaveFolder();
 
-            IsCollectionSetting(options);
+            ApplyCollectionSetting(options);
 
             return true;
         }
@@ -636,7 +636,7 @@ namespace LoggingSDK
             return true;
         }
 
-        private void IsCollectionSetting(LoggerCollectOptions options)
+        private void ApplyCollectionSetting(LoggerCollectOptions options)
         {
             LogCollected = options.Callback;
             AddUserFileName = GetAddUserFileName(options.AddUserFileName);
@@ -661,8 +661,8 @@ namespace LoggingSDK
 
         /// <summary>
         /// The parameter is not read. The field LogDirectory, set just before in
-        /// IsCollectionSetting, decides. Null or invalid paths fall back to the package-based log
-        /// folder.
+        /// ApplyCollectionSetting, decides. Null or invalid paths fall back to the package-based
+        /// log folder.
         /// </summary>
         private string GetRelativeDirectoryPath(string localDirectory)
         {
@@ -984,10 +984,10 @@ namespace LoggingSDK
         /// </summary>
         private string GetExportEventLogQuery()
         {
-            DateTime UtcToday = DateTime.UtcNow;
-            DateTime baseDate = UtcToday.AddDays(-7);
+            DateTime utcNow = DateTime.UtcNow;
+            DateTime baseDate = utcNow.AddDays(-7);
             string startDate = baseDate.ToString("yyyy-MM-ddTHH:mm:ss");
-            string endDate = UtcToday.ToString("yyyy-MM-ddTHH:mm:ss");
+            string endDate = utcNow.ToString("yyyy-MM-ddTHH:mm:ss");
 
             return "*[System[TimeCreated[@SystemTime>='" + startDate + "' and @SystemTime<'" + endDate + "']]]";
         }
@@ -1202,7 +1202,7 @@ namespace LoggingSDK
             string otherLogPath = Path.Combine(GetLogCollectionFolderPath(), otherLogRelativePath);
             // If the relative path forms an invalid path, the files are copied straight into the
             // collection folder instead.
-            if (FileHelper.IsVaildPath(otherLogPath) == false)
+            if (FileHelper.IsValidPath(otherLogPath) == false)
             {
                 return GetLogCollectionFolderPath();
             }
@@ -1305,7 +1305,7 @@ namespace LoggingSDK
                 return false;
             }
 
-            IsLoggingSetting(options);
+            ApplyLoggingSetting(options);
 
             timer.Start();
             Log.Write("◈◈◈ Logging 준비 시작 ◈◈◈");
@@ -1363,7 +1363,7 @@ namespace LoggingSDK
             }
         }
 
-        private void IsLoggingSetting(LoggerStartOptions options)
+        private void ApplyLoggingSetting(LoggerStartOptions options)
         {
             LogCheckState = options.Callback;
             // Log_ETW is always OR-ed in, so every start records ETW whatever options.Setting

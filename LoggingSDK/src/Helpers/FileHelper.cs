@@ -136,7 +136,7 @@ namespace LoggingSDK.Helpers
             }
         }
 
-        public static bool IsVaildPath(string path)
+        public static bool IsValidPath(string path)
         {
             try
             {

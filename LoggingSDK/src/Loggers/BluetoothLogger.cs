@@ -58,12 +58,12 @@ namespace LoggingSDK.Loggers
                 CopyWprpFile();
                 // The value passed on is true when the process is not elevated; CmdHelper receives
                 // it as its third argument.
-                bool runningAdmin = !FileHelper.IsAdmin;
+                bool runAsAdministrator = !FileHelper.IsAdmin;
 
                 try
                 {
                     // Bluetooth 로그 BT 수신 중 : Normal 모드
-                    CmdHelper.Execute(WprFileName, GetStartArgument(), runningAdmin);
+                    CmdHelper.Execute(WprFileName, GetStartArgument(), runAsAdministrator);
                     Log.Write(@"▶▶▶ BT 수신 시작");
                     LogStarted?.Invoke(this, isStartedName);
                 }
@@ -83,7 +83,7 @@ namespace LoggingSDK.Loggers
         private bool StopBTTrace()
         {
             CopyWprpFile();
-            bool runningAdmin = !FileHelper.IsAdmin;
+            bool runAsAdministrator = !FileHelper.IsAdmin;
             bool isSuccess = false;
 
             try
@@ -91,7 +91,7 @@ namespace LoggingSDK.Loggers
                 // Conversion runs only when wpr reported success and pcapng output was requested;
                 // otherwise it goes straight to completion. A retry finds the recording already
                 // stopped, so wpr stop runs only until it has gone through once.
-                isWprTraceStopped = isWprTraceStopped || CmdHelper.Execute(WprFileName, GetStopArgument(), runningAdmin);
+                isWprTraceStopped = isWprTraceStopped || CmdHelper.Execute(WprFileName, GetStopArgument(), runAsAdministrator);
                 if (isWprTraceStopped && IsPcapngEnabled)
                 {
                     CmdHelper.Execute(EtlToBTPcapngToolFullPath, GetBTConvertToPcapngArgument(), false);
