@@ -32,8 +32,6 @@ namespace LoggingSDK.Loggers
         private static string LoggingToolFolderAdbWinApiFullPath = string.Empty;
         private static string LoggingToolFolderAdbWinUsbApiFullPath = string.Empty;
 
-        private const string DateTimeStringFormat = "yyyyMMdd_HHmmss";
-
         private Process androidBugReportProcess;
 
         public event EventHandler<string> LogCollected;
@@ -103,7 +101,7 @@ namespace LoggingSDK.Loggers
         {
             // The timestamp has second resolution, so two reports started within the same second
             // get the same name, e.g. Android_20240101_093000.zip.
-            androidLogPath = Path.Combine(logFolderPath, $@"{AdbBugReportFilePrefix}{DateTime.Now.ToString(DateTimeStringFormat)}{AdbBugReportFileExtension}");
+            androidLogPath = Path.Combine(logFolderPath, $@"{AdbBugReportFilePrefix}{DateTime.Now.ToString(Constants.DateTimeStringFormat)}{AdbBugReportFileExtension}");
             Log.Write(@"▷▷▷ Android 로그 Path 생성 : " + Log.MaskUserNameFromPath(androidLogPath));
 
             try
